@@ -7,6 +7,7 @@
  * Built with gcc into libitaxapi.so, which Mono finds beside PDFMerge.exe.
  */
 #include <arpa/inet.h>
+#include <errno.h>
 #include <netdb.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -30,6 +31,7 @@ static int recv_all(int s, void *buf, size_t len)
     size_t got = 0;
     while (got < len) {
         ssize_t rc = recv(s, (char *)buf + got, len - got, 0);
+        if (rc < 0 && errno == EINTR) continue; /* a signal of the runtime's (Mono's GC) */
         if (rc <= 0) return -1;
         got += (size_t)rc;
     }
@@ -41,6 +43,7 @@ static int send_all(int s, const void *buf, size_t len)
     size_t sent = 0;
     while (sent < len) {
         ssize_t rc = send(s, (const char *)buf + sent, len - sent, MSG_NOSIGNAL);
+        if (rc < 0 && errno == EINTR) continue;
         if (rc <= 0) return -1;
         sent += (size_t)rc;
     }
