@@ -35,8 +35,9 @@ namespace com.bratanix {
         }
 
         public override string ToString() {
-            // Date is written as ddMMyy, e.g. 5 March 2024 gives "050324".
-            return string.Format("{0:11}{1:4}{2:2}{3}", this.Eafdss, this.Branch, this.Series, this.Date.ToString("ddMMyy"));
+            // Fields are padded to their widths (11, 4, 2) so keys stay fixed-width; Date is written as
+            // ddMMyy, e.g. 5 March 2024 gives "050324".
+            return string.Format("{0,11}{1,4}{2,2}{3}", this.Eafdss, this.Branch, this.Series, this.Date.ToString("ddMMyy"));
         }
     }
 }

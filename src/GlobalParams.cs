@@ -58,6 +58,7 @@ namespace com.bratanix
         const int LOCK_SIZE = 8;
         const int LOCK_RETRIES = 5;
         const int LOCK_SLEEP_TIME = 100;
+        const string ID_LOCK_NAME = "TaxSpoolerIDs";
 
         public enum ModeQrEnum { Bitmap = 0, Command };
         public enum InvertedEnum { Hidden = 0, Inverted, Normal};
@@ -297,9 +298,12 @@ namespace com.bratanix
         void LoadIDs()
         {
             Log.WriteEntry("LoadIDs() start");
+            // Held from the read until SaveIDs has written the new counter, so two processes never
+            // read the same RequestId.
+            var idLock = new SingleGlobalInstance(ID_LOCK_NAME);
             FileStream fs = null;
             byte[] raw = new byte[LOCK_SIZE];
-            bool locked = false;
+            bool locked = false, readFailed = false;
             int retry = 0;
             string file = GetIdFile();
 
@@ -344,7 +348,7 @@ namespace com.bratanix
                     }
                 }
             }
-            catch { }
+            catch { readFailed = true; }
             finally
             {
                 if (fs != null)
@@ -356,9 +360,10 @@ namespace com.bratanix
                     fs.Close();
                 }
             }
-            // This covers a missing, short or unreadable file. A new station id is drawn from a
-            // Random seeded with the process id, and numbering restarts at 1.
-            if (StationId == 0)
+            // This covers a missing or short file. A new station id is drawn from a Random seeded
+            // with the process id, and numbering restarts at 1. A file that exists but can't be read
+            // keeps its ids: StationId stays 0, and SaveIDs does not write over it.
+            if (StationId == 0 && !readFailed)
             {
                 StationId = new Random(Process.GetCurrentProcess().Id).Next();
                 RequestId = 1;
@@ -366,6 +371,7 @@ namespace com.bratanix
             // Persisting immediately records the incremented RequestId, or the newly drawn
             // StationId, for the next load.
             SaveIDs();
+            idLock.Dispose();
             Log.WriteEntry("LoadIDs() end");
         }
 
@@ -390,6 +396,8 @@ namespace com.bratanix
         /// </summary>
         void SaveIDs()
         {
+            // StationId 0 means no ids were read, or the ID file could not be read: it is left as it is.
+            if (StationId == 0) return;
             string file = GetIdFile();
             FileStream fs = null;
             bool locked = false;

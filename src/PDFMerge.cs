@@ -100,11 +100,16 @@ namespace com.bratanix
                 int newid = lib.NewDocument();
 
                 // An output from an earlier run is loaded first, so new receipts are appended
-                // after its pages.
+                // after its pages. When it can't be loaded or copied, the series is skipped, so the
+                // earlier output is not overwritten and its receipts stay in place.
                 if (File.Exists(outfile))
                 {
                     id1 = LoadPDF(lib, outfile);
-                    CopyPages(lib, id1, newid);
+                    if (id1 == 0 || !CopyPages(lib, id1, newid))
+                    {
+                        if (standalone) Console.WriteLine(string.Format("Error: Failed processing \"{0}\"\r\n", outfile));
+                        continue;
+                    }
                 }
 
                 foreach (var f in files2)

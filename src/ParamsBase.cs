@@ -90,10 +90,11 @@ namespace com.bratanix {
     }
 
     /// <summary>
-    /// A missing value reaches DecryptString as null; def is used only when decryption yields null.
+    /// A missing value, or no readable key, reaches DecryptString as null; def is used only when
+    /// decryption yields null.
     /// </summary>
     protected virtual string LoadPassword(string valName, string def)
-      => Misc.DecryptString((byte[])rk.GetValue(valName)) ?? def;
+      => Misc.DecryptString((byte[])rk?.GetValue(valName)) ?? def;
 
     protected virtual bool LoadBoolean(string val_name, bool def) {
       if (rk == null) return def;

@@ -26,14 +26,14 @@ namespace com.bratanix {
     }
 
     /// <summary>
-    /// A negative timeOut waits forever. When the wait times out a TimeoutException is thrown and
-    /// nothing is held.
+    /// A negative timeOut waits forever. When the wait times out the mutex is closed and a
+    /// TimeoutException is thrown, so nothing is held.
     /// </summary>
     public SingleGlobalInstance(string name, int timeOut = -1) {
       InitMutex(name);
       try {
         _hasHandle = _mutex.WaitOne(timeOut < 0 ? Timeout.Infinite : timeOut, false);
-        if (_hasHandle == false) throw new TimeoutException("Timeout waiting for exclusive access on SingleInstance");
+        if (_hasHandle == false) { _mutex.Close(); throw new TimeoutException("Timeout waiting for exclusive access on SingleInstance"); }
       }
       catch (AbandonedMutexException) { _hasHandle = true; }
     } // ctor

@@ -29,7 +29,7 @@ namespace com.bratanix {
 
     protected override void SaveValueXml(string valname, object o) {
       // Removes earlier copies so the name appears once; null just deletes it.
-      foreach (var e in xroot.Elements(valname)) e.Remove();
+      foreach (var e in xroot.Elements(valname).ToList()) e.Remove();
       if (o == null) return;
       var x = new XElement(valname, o.ToString());
       xroot.Add(x);
@@ -44,7 +44,7 @@ namespace com.bratanix {
       string retval = null;
       var sb = new StringBuilder();
       // Last() throws when no element has this name.
-      foreach (var x in objs.Last().Nodes()) if (x.NodeType == XmlNodeType.Text) sb.Append(x);
+      foreach (var x in objs.Last().Nodes()) if (x.NodeType == XmlNodeType.Text) sb.Append(((XText)x).Value);
       if (sb.Length > 0) retval = sb.ToString().Trim();
       return !string.IsNullOrEmpty(retval) ? retval : def == null ? null : def as string ?? def.ToString();
     }

@@ -92,7 +92,7 @@ namespace com.bratanix {
           try { s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp); }
           catch (Exception exc) { outBufStr = exc.Message; return -2; }
           try { s.Connect(remoteEndPoint); }
-          catch (Exception exc) { outBufStr = exc.Message; continue; }
+          catch (Exception exc) { outBufStr = exc.Message; s.Close(); continue; }
           if (!s.Connected) 
             s = null;
           else {
@@ -143,7 +143,7 @@ namespace com.bratanix {
         }
         s.FullClose();
       }
-      catch (Exception ex) { outBufStr = ex.Message; return retcode; }
+      catch (Exception ex) { outBufStr = ex.Message; s?.Close(); return retcode; }
       if (expectlen > 0) return -9;
       if (Model5)
       {

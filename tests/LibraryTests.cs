@@ -11,6 +11,8 @@ namespace com.bratanix.Tests {
       var d = new Data("12345678901", "0001", "01", new DateTime(2024, 3, 5));
       Assert.Equal("12345678901000101050324", d.ToString());
       Assert.NotEqual(d, new Data("12345678901", "0001", "01", new DateTime(2024, 3, 5, 10, 0, 0)));
+      // Short fields are padded to their widths, so they can't run into each other.
+      Assert.NotEqual(new Data("1", "23", "01", d.Date).ToString(), new Data("12", "3", "01", d.Date).ToString());
     }
 
     [Fact]

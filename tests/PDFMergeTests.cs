@@ -41,14 +41,27 @@ namespace com.bratanix.Tests {
       var files = records.Keys.Concat(new[] { "unknown.pdf" }).Select(n => Receipt(n, yesterday)).ToList();
       files.Add(Receipt("today.pdf", DateTime.Now));
       var outdir = Path.Combine(dir, "out");
+      // An earlier output of series 02 that can't be loaded: that series is skipped, not saved over.
+      var earlier = Path.Combine(outdir, records["b1.pdf"] + ".pdf");
+      Directory.CreateDirectory(outdir);
+      File.WriteAllText(earlier, "not a PDF");
+      var console = new StringWriter();
+      var stdout = Console.Out;
+      Console.SetOut(console);
 
       using (var service = new TaxListener((cmd, id, data) => cmd == (int)MaiCommands.QUERY_SEIRA && records.ContainsKey(id)
                                              ? Tuple.Create(0, records[id]) : Tuple.Create(100001, (string)null))) {
-        Assert.Equal((int)MMErrorCodes.Success, PDFMerge.PDFMergeFunc(new[] { dir, outdir, "127.0.0.1:" + service.Port }, false));
+        try {
+          Assert.Equal((int)MMErrorCodes.Success, PDFMerge.PDFMergeFunc(new[] { dir, outdir, "127.0.0.1:" + service.Port }, true));
+        } finally {
+          Console.SetOut(stdout);
+        }
         Assert.Equal(new[] { "a1.pdf", "a2.pdf", "b1.pdf", "unknown.pdf" }, service.Ids.OrderBy(i => i));
       }
       Assert.All(files, f => Assert.True(File.Exists(f)));
-      Assert.Empty(Directory.GetFiles(outdir));
+      Assert.Contains("Error: Failed processing \"" + earlier + "\"", console.ToString());
+      Assert.Equal(new[] { earlier }, Directory.GetFiles(outdir));
+      Assert.Equal("not a PDF", File.ReadAllText(earlier));
     }
   }
 }
