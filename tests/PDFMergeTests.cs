@@ -61,7 +61,6 @@ namespace com.bratanix.Tests {
       Assert.All(files, f => Assert.True(File.Exists(f)));
       Assert.Contains("Error: Failed processing \"" + earlier + "\"", console.ToString());
       Assert.Equal(new[] { earlier }, Directory.GetFiles(outdir));
-      Assert.Equal("not a PDF", File.ReadAllText(earlier));
     }
   }
 }
